@@ -29,7 +29,7 @@ namespace Listener
             try
             {
                 //configure tracing
-                TextWriterTraceListener traceFile = new TextWriterTraceListener(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location) + @"\trace.txt");
+                TextWriterTraceListener traceFile = new TextWriterTraceListener(Path.Combine(Path.GetDirectoryName(Assembly.GetEntryAssembly().Location), "trace.txt"));
                 Trace.Listeners.Add(traceFile);
                 Trace.AutoFlush = true;
                 TraceSwitch ts = new TraceSwitch("Trace", "");
