@@ -39,7 +39,7 @@ for bad in "-port=abc|Invalid port value 'abc'" "-protocol=xyz|Invalid protocol 
 done
 
 start -help -port=20301
-kill $pid; wait $pid 2>/dev/null
+wait_for "TCP Listener set to port 20301"
 for text in "Usage of Listener: Listener [-port=value]" "ddfplus Listener Version 1.0.0.0" \
     "ddfplus Library Version 1.0.0.0" "TCP Listener set to port 20301"; do
     check "-help" "$out/console.txt" "$text"
