@@ -39,8 +39,8 @@ namespace Listener
                 string version = "";
                 try
                 {
-                    string[] retVal = Assembly.GetExecutingAssembly().FullName.Split(',');
-                    foreach (string s in retVal)
+                    string[] nameParts = Assembly.GetExecutingAssembly().FullName.Split(',');
+                    foreach (string s in nameParts)
                     {
                         if (s.ToLower().Contains("version") == true)
                         {
